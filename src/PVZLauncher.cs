@@ -17,18 +17,18 @@ internal static class PVZLauncher
             CopyDir(d, Path.Combine(dst, Path.GetFileName(d)));
     }
 
-    private static void EnsureCache(string appDir, bool scary)
+    private static void EnsureCache(string appDir, bool nightmare)
     {
         string progData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         string root = Path.Combine(progData, "PopCap Games", "PlantsVsZombies");
         string cached = Path.Combine(root, "cached");
-        string versionFile = Path.Combine(root, "prilavel_cache_state_v19_3.txt");
-        string want = scary ? "nightmare" : "normal";
-        string sourceCache = Path.Combine(appDir, scary ? "cache_nightmare" : "cache_normal");
+        string markerFile = Path.Combine(root, "prilavel_cache_state_v19_3.txt");
+        string want = nightmare ? "nightmare" : "normal";
+        string sourceCache = Path.Combine(appDir, nightmare ? "cache_nightmare" : "cache_normal");
         string probe = Path.Combine(cached, "sounds", "lawnmower.wav");
 
         string cur = "";
-        try { if (File.Exists(versionFile)) cur = File.ReadAllText(versionFile).Trim(); } catch { }
+        try { if (File.Exists(markerFile)) cur = File.ReadAllText(markerFile).Trim(); } catch { }
         // A matching marker alone is not enough: the probe file must also exist, so a half-deleted
         // or emptied cache is rebuilt even when the marker says it is current.
         if (cur == want && File.Exists(probe))
@@ -42,7 +42,7 @@ internal static class PVZLauncher
         CopyDir(sourceCache, cached);
         // The marker is written only after the copy finishes, so a copy that throws leaves the old
         // or missing marker and the next launch retries.
-        try { File.WriteAllText(versionFile, want); } catch { }
+        try { File.WriteAllText(markerFile, want); } catch { }
     }
 
     [STAThread]
@@ -52,7 +52,7 @@ internal static class PVZLauncher
         string stateFile = Path.Combine(appDir, StateFile);
         string mainPak = Path.Combine(appDir, "main.pak");
         string normalPak = Path.Combine(appDir, "main_normal.pak");
-        string afterPak = Path.Combine(appDir, "main_nightmare.pak");
+        string nightmarePak = Path.Combine(appDir, "main_nightmare.pak");
         string game = Path.Combine(appDir, "PlantsVsZombies.exe");
 
         try
@@ -63,22 +63,22 @@ internal static class PVZLauncher
             if (running.Length > 0)
                 return;
 
-            bool useAfter = false;
-            if (File.Exists(stateFile) && File.Exists(afterPak))
+            bool nightmare = false;
+            if (File.Exists(stateFile) && File.Exists(nightmarePak))
             {
                 try
                 {
                     string raw = File.ReadAllText(stateFile);
                     // Any read failure or a marker without this text falls back to normal mode;
-                    // alternate mode also requires the alternate package to exist.
-                    useAfter = raw.IndexOf("state=after-jumpscare-v19", StringComparison.OrdinalIgnoreCase) >= 0;
+                    // nightmare mode also requires the nightmare package to exist.
+                    nightmare = raw.IndexOf("state=after-jumpscare-v19", StringComparison.OrdinalIgnoreCase) >= 0;
                 }
-                catch { useAfter = false; }
+                catch { nightmare = false; }
             }
 
-            EnsureCache(appDir, useAfter);
+            EnsureCache(appDir, nightmare);
 
-            string source = useAfter ? afterPak : normalPak;
+            string source = nightmare ? nightmarePak : normalPak;
             // With no source package, the current main.pak is left as it is.
             if (File.Exists(source))
                 File.Copy(source, mainPak, true);
@@ -88,9 +88,9 @@ internal static class PVZLauncher
             psi.UseShellExecute = true;
             Process.Start(psi);
 
-            if (useAfter)
+            if (nightmare)
             {
-                // The companion starts 1.4 seconds after the game, and only in alternate mode.
+                // The companion starts 1.4 seconds after the game, and only in nightmare mode.
                 Thread.Sleep(1400);
                 string nightmareExe = Path.Combine(appDir, "NightmareMode.exe");
                 if (File.Exists(nightmareExe))
